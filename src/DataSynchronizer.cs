@@ -4,12 +4,10 @@ using System.Linq;
 using CORE;
 using CORE.Enums;
 using CORE.Logging;
-using CORE.Mailer;
 using CORE.Organizations;
 using CORE.Repositories;
 using CORE.Serializing;
 using CORE.Services;
-using CORE.Synchronizing;
 using Newtonsoft.Json.Linq;
 using PnP;
 using PnP.SyncSide;
@@ -30,6 +28,26 @@ namespace QUABEBEX.SyncSide
 			Common.Logger = setupInfo.Logger;
 
 			base.Setup(setupInfo);
+		}
+
+		/// <summary>
+		/// Runs the repair routine of that name.
+		/// </summary>
+		public void RunTask(string task)
+		{
+			switch (task)
+			{
+				case nameof(FixContactsNegitive): FixContactsNegitive(); break;
+				case nameof(FixContacts): FixContacts(); break;
+				case nameof(FixTestOrderContacts): FixTestOrderContacts(); break;
+				case nameof(SetAllResyncToFalse): SetAllResyncToFalse(); break;
+				case nameof(RePop): RePop(); break;
+				case nameof(RemoveDuplicateContacts): RemoveDuplicateContacts(); break;
+				case nameof(RemoveDuplicatePhysicians): RemoveDuplicatePhysicians(); break;
+				case nameof(Resync): Resync(); break;
+				case nameof(Repair): Repair(); break;
+				default: throw new ArgumentException("Unknown task: " + task, nameof(task));
+			}
 		}
 
 		/// <summary>

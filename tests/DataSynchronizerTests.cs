@@ -1,0 +1,154 @@
+using System;
+using System.IO;
+using System.Linq;
+using CORE.Logging;
+using CORE.Services;
+using Newtonsoft.Json.Linq;
+using PnP.SyncSide;
+using Xunit;
+
+// Common is static and the routines read and write the current folder.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QUABEBEX.SyncSide.Tests
+{
+	public class DataSynchronizerTests
+	{
+		/// <summary>
+		/// Sets the plug-in up as the host does, on a fresh data file in a scratch folder that becomes
+		/// the current folder.
+		/// </summary>
+		private static DataSynchronizer Start(string data)
+		{
+			Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("syncside").FullName);
+			File.WriteAllText("data.json", JObject.Parse(data).ToString());
+
+			var synchronizer = new DataSynchronizer();
+			synchronizer.Setup(new ClientSynchronizerSetup
+			{
+				AppId = "QBX"
+				,
+				Settings = new SynchronizerSettings { SupportEmailAddress = "help@lab.test" }
+				,
+				CoreConnection = new CoreService("data.json")
+				,
+				Logger = new EventLogger()
+			});
+			return synchronizer;
+		}
+
+		private static JObject Run(string data, string task)
+		{
+			Start(data).RunTask(task);
+			return JObject.Parse(File.ReadAllText("data.json"));
+		}
+
+		private static JObject Record(JObject data, string resourceName, string key)
+		{
+			return data[resourceName].Children<JObject>().SingleOrDefault(record => (string)record["Key"] == key);
+		}
+
+		[Fact]
+		public void Setup_HandsBackTheSupportAddressAndDataAccess()
+		{
+			var synchronizer = Start("{}");
+
+			Assert.Equal("help@lab.test", synchronizer.SupportEmailAddress);
+			Assert.IsType<ClientDataAccess>(synchronizer.DataAccess);
+			Assert.Contains("Nothing", Assert.Throws<ArgumentException>(() => synchronizer.RunTask("Nothing")).Message);
+		}
+
+		[Fact]
+		public void FixContactsNegitive_ReactivatesAndClearsOnlyThisClientsMinusOneKey()
+		{
+			var data = Run(@"{Contact:[
+				{Key:'C1', InternalStatus:1, ClientKeys:{QBX:'-1', OTHER:'-1'}},
+				{Key:'C2', InternalStatus:1, ClientKeys:{QBX:'K2'}}]}", "FixContactsNegitive");
+
+			Assert.Equal(0, (int)Record(data, "Contact", "C1")["InternalStatus"]);
+			Assert.Equal("", (string)Record(data, "Contact", "C1")["ClientKeys"]["QBX"]);
+			Assert.Equal("-1", (string)Record(data, "Contact", "C1")["ClientKeys"]["OTHER"]);
+			Assert.Equal(1, (int)Record(data, "Contact", "C2")["InternalStatus"]);
+		}
+
+		[Fact]
+		public void FixContacts_ReactivatesReportingContactsAndClearsTheKeyOfThoseWithoutLimsId()
+		{
+			var data = Run(@"{Contact:[
+				{Key:'C1', ContactType:'Reporting', LimsId:'L1', InternalStatus:1, ClientKeys:{QBX:'K1'}},
+				{Key:'C2', ContactType:'Reporting', InternalStatus:1, ClientKeys:{QBX:'K2'}},
+				{Key:'D1', ContactType:'Physician', InternalStatus:1, ClientKeys:{QBX:'K3'}}]}", "FixContacts");
+
+			Assert.Equal(0, (int)Record(data, "Contact", "C1")["InternalStatus"]);
+			Assert.Equal("K1", (string)Record(data, "Contact", "C1")["ClientKeys"]["QBX"]);
+			Assert.Equal(0, (int)Record(data, "Contact", "C2")["InternalStatus"]);
+			Assert.Equal("", (string)Record(data, "Contact", "C2")["ClientKeys"]["QBX"]);
+			Assert.Equal(1, (int)Record(data, "Contact", "D1")["InternalStatus"]);
+		}
+
+		private const string OrderWithMissingLinks = @"{
+			Contact:[{Key:'C1', ContactType:'Reporting', FirstName:'Ann', LastName:'Lee', FacilityKey:'F1', InternalStatus:0}],
+			TestOrder:[{Key:'O1', Status:2, NeedsReSynced:false, FacilityKey:'F1',
+				ContactKey:'C9', ContactFirstName:'Ann', ContactLastName:'Lee',
+				PhysicianKey:'D9', PhysicianFirstName:'Cy', PhysicianLastName:'Dunn',
+				PatientKey:'P9', PatientFirstName:'Eve', PatientMrn:'M9'}]}";
+
+		[Fact]
+		public void FixTestOrderContacts_RelinksTheOrderAndRecreatesWhatIsMissing()
+		{
+			var data = Run(OrderWithMissingLinks, "FixTestOrderContacts");
+
+			var order = Record(data, "TestOrder", "O1");
+			Assert.Equal("C1", (string)order["ContactKey"]);
+			Assert.True((bool)order["NeedsReSynced"]);
+			Assert.Equal("Physician", (string)Record(data, "Contact", "D9")["ContactType"]);
+			Assert.Equal("M9", (string)Record(data, "Patient", "P9")["Mrn"]);
+		}
+
+		[Fact]
+		public void SetAllResyncToFalse_ClearsTheFlagOnEveryOrder()
+		{
+			var data = Run("{TestOrder:[{Key:'O1', NeedsReSynced:true}, {Key:'O2', NeedsReSynced:false}]}", "SetAllResyncToFalse");
+
+			Assert.All(data["TestOrder"], order => Assert.False((bool)order["NeedsReSynced"]));
+		}
+
+		[Fact]
+		public void RePop_RepairsOnlyTheListedOrders()
+		{
+			var synchronizer = Start("{TestOrder:[{Key:'O1', Status:2, PatientKey:'P1'}, {Key:'O2', Status:2, PatientKey:'P2'}]}");
+			File.WriteAllText("QBX_Repop.json", "['O2']");
+			synchronizer.RunTask("RePop");
+			var data = JObject.Parse(File.ReadAllText("data.json"));
+
+			Assert.Null(Record(data, "Patient", "P1"));
+			Assert.NotNull(Record(data, "Patient", "P2"));
+			Assert.True((bool)Record(data, "TestOrder", "O2")["NeedsReSynced"]);
+		}
+
+		[Theory]
+		[InlineData("RemoveDuplicateContacts", "Reporting", "ContactKey")]
+		[InlineData("RemoveDuplicatePhysicians", "Physician", "PhysicianKey")]
+		public void RemoveDuplicates_KeepsTheOneWithLimsIdAndMovesTheOrders(string task, string contactType, string orderField)
+		{
+			var data = Run(@"{
+				Contact:[
+					{Key:'A1', ContactType:'" + contactType + @"', FirstName:'Ann', LastName:'Lee', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false},
+					{Key:'A2', ContactType:'" + contactType + @"', FirstName:'ann', LastName:'Lee', FacilityKey:'F1', LimsId:'L2', InternalStatus:0, NeedsReSynced:false}],
+				TestOrder:[{Key:'O1', " + orderField + ":'A1'}]}", task);
+
+			Assert.Null(Record(data, "Contact", "A1"));
+			Assert.True((bool)Record(data, "Contact", "A2")["NeedsReSynced"]);
+			Assert.Equal("A2", (string)Record(data, "TestOrder", "O1")[orderField]);
+			Assert.Equal("A2", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["A1"]);
+		}
+
+		[Fact]
+		public void Resync_FlagsEveryOrder()
+		{
+			var data = Run("{TestOrder:[{Key:'O1', NeedsReSynced:false}, {Key:'O2', NeedsReSynced:true}]}", "Resync");
+
+			Assert.All(data["TestOrder"], order => Assert.True((bool)order["NeedsReSynced"]));
+		}
+	}
+}
