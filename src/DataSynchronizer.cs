@@ -188,7 +188,7 @@ namespace QUABEBEX.SyncSide
 		{
 			var file = Common.ClientId + "_KeySet.json";
 
-			FileStorage.DumpToFile(file, _keySet);
+			FileStorage.DumpToFile(file, KeySet);
 		}
 
 		private List<string> OrdersFixed { get; set; }
@@ -332,7 +332,6 @@ namespace QUABEBEX.SyncSide
 			var nextNotifcation = DateTime.Now.AddMinutes(30);
 
 			Common.Logger.LogEvent("Started: FixTestOrderContacts");
-			var file = Common.ClientId + "_KeySet.json";
 			int resubmits = 0;
 			int updated = 0;
 			var filter = new QueryFilterInfo
@@ -351,15 +350,8 @@ namespace QUABEBEX.SyncSide
 			filter.Filters.Add(QueryFieldFilterInfo.EqualsValue("NeedsReSynced", false));
 
 			int count = 0;
-			// This separate copy of the key map is what this method writes to the file. The
-			// entries FixTestOrder adds go to KeySet instead.
-			var keys = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-			var set2 = FileStorage.LoadFromFile<Dictionary<string, string>>(file);
-			if (set2 != null)
-			{
-				foreach (var kvp in set2)
-					keys.Add(kvp.Key, kvp.Value);
-			}
+			// There is no page increment. Every order handled is written back flagged for resync,
+			// which drops it out of this filter, so page 1 is queried again until it is empty.
 			while (true)
 			{
 				var results = Common.Core.Query(filter);
@@ -385,14 +377,12 @@ namespace QUABEBEX.SyncSide
 						Common.Logger.LogEvent($"Still Working: FixTestOrderContacts\nTotal Scanned: {count}\nUpdated: {updated}\nReProcessed: {resubmits}");
 
 						nextNotifcation = DateTime.Now.AddMinutes(30);
-						FileStorage.DumpToFile(file, keys);
+						SaveKeySet();
 					}
 				}
-				//page up
-				filter.PageNumber++;
 			}
 
-			FileStorage.DumpToFile(file, keys);
+			SaveKeySet();
 
 			Common.Logger.LogEvent($"FINISHED: FixTestOrderContacts\nTotal Scanned: {count}\nUpdated: {updated}\nReProcessed: {resubmits}");
         }
@@ -681,6 +671,8 @@ namespace QUABEBEX.SyncSide
 					if (key.StartsWith("DRAFT"))
 					{
 						c = DraftContactReplace(c);
+						if (c == null)
+							continue;
 
 						key = c.Key;
 					}
@@ -883,6 +875,8 @@ namespace QUABEBEX.SyncSide
 					if (key.StartsWith("DRAFT"))
 					{
 						c = DraftContactReplace(c);
+						if (c == null)
+							continue;
 
 						key = c.Key;
 					}
@@ -1237,6 +1231,7 @@ namespace QUABEBEX.SyncSide
 			int count = 0;
 			while (true)
 			{
+				count = 0;
 				var results = Common.Core.Query(filter);
 				var set = results.Data;
 				if (set.Count() == 0)
@@ -1261,6 +1256,10 @@ namespace QUABEBEX.SyncSide
 					count++;
 				}
 
+				// The facilities kept stay in the filter, so the page is only left once it deleted
+				// nothing.
+				if (count == 0)
+					filter.PageNumber++;
 			}
 
 			FileStorage.DumpToFile("c:\\Temp\\Region.BadFaclity.Deleted.20200826.json", removed);

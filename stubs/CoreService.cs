@@ -23,7 +23,7 @@ namespace CORE.Services
 		/// </summary>
 		public CoreService(string dataFile)
 		{
-			_file = dataFile;
+			_file = Path.GetFullPath(dataFile);
 			_data = JObject.Parse(File.ReadAllText(dataFile));
 		}
 

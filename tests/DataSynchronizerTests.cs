@@ -103,6 +103,21 @@ namespace QUABEBEX.SyncSide.Tests
 			Assert.True((bool)order["NeedsReSynced"]);
 			Assert.Equal("Physician", (string)Record(data, "Contact", "D9")["ContactType"]);
 			Assert.Equal("M9", (string)Record(data, "Patient", "P9")["Mrn"]);
+			Assert.Equal("C1", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["C9"]);
+		}
+
+		[Fact]
+		public void FixTestOrderContacts_ReachesEveryOrderPastThe300OfAPage()
+		{
+			var orders = string.Join(",", Enumerable.Range(0, 301).Select(i => $"{{Key:'O{i:000}', NeedsReSynced:false}}"));
+			var synchronizer = Start("{TestOrder:[" + orders + "]}");
+			File.WriteAllText("QBX_KeySet.json", "{OLD:'NEW'}");
+			synchronizer.RunTask("FixTestOrderContacts");
+			var data = JObject.Parse(File.ReadAllText("data.json"));
+
+			Assert.All(data["TestOrder"], order => Assert.True((bool)order["NeedsReSynced"]));
+			// No order touched the key map, and it is saved as it was.
+			Assert.Equal("NEW", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["OLD"]);
 		}
 
 		[Fact]
@@ -129,18 +144,36 @@ namespace QUABEBEX.SyncSide.Tests
 		[Theory]
 		[InlineData("RemoveDuplicateContacts", "Reporting", "ContactKey")]
 		[InlineData("RemoveDuplicatePhysicians", "Physician", "PhysicianKey")]
-		public void RemoveDuplicates_KeepsTheOneWithLimsIdAndMovesTheOrders(string task, string contactType, string orderField)
+		public void RemoveDuplicates_KeepsTheOneWithLimsIdMovesTheOrdersAndSkipsAnUnusedDraft(string task, string contactType, string orderField)
 		{
 			var data = Run(@"{
 				Contact:[
 					{Key:'A1', ContactType:'" + contactType + @"', FirstName:'Ann', LastName:'Lee', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false},
-					{Key:'A2', ContactType:'" + contactType + @"', FirstName:'ann', LastName:'Lee', FacilityKey:'F1', LimsId:'L2', InternalStatus:0, NeedsReSynced:false}],
+					{Key:'A2', ContactType:'" + contactType + @"', FirstName:'ann', LastName:'Lee', FacilityKey:'F1', LimsId:'L2', InternalStatus:0, NeedsReSynced:false},
+				{Key:'DRAFT1', ContactType:'" + contactType + @"', FirstName:'Dee', LastName:'Raft', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false}],
 				TestOrder:[{Key:'O1', " + orderField + ":'A1'}]}", task);
 
 			Assert.Null(Record(data, "Contact", "A1"));
 			Assert.True((bool)Record(data, "Contact", "A2")["NeedsReSynced"]);
 			Assert.Equal("A2", (string)Record(data, "TestOrder", "O1")[orderField]);
 			Assert.Equal("A2", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["A1"]);
+			// A DRAFT contact that no order uses is skipped and set to Import.
+			Assert.Equal(2, (int)Record(data, "Contact", "DRAFT1")["InternalStatus"]);
+		}
+
+		[Fact]
+		public void Repair_DeletesInactiveNonArFacilitiesFromTheKeyOnAndEnds()
+		{
+			var synchronizer = Start(@"{Facility:[
+				{Key:'FIDAR200001700', State:'TX', InternalStatus:1},
+				{Key:'FIDAR200001733', State:'AR', InternalStatus:1},
+				{Key:'FIDAR200001800', State:'TX', InternalStatus:1},
+				{Key:'FIDAR200001900', State:'TX', InternalStatus:0}]}");
+
+			Assert.True(System.Threading.Tasks.Task.Run(() => synchronizer.RunTask("Repair")).Wait(TimeSpan.FromSeconds(30)), "Repair did not end");
+			var keys = JObject.Parse(File.ReadAllText("data.json"))["Facility"].Select(facility => (string)facility["Key"]);
+			Assert.Equal(new[] { "FIDAR200001700", "FIDAR200001733", "FIDAR200001900" }, keys);
+			Assert.Contains("FIDAR200001800", File.ReadAllText("c:\\Temp\\Region.BadFaclity.Deleted.20200826.json"));
 		}
 
 		[Fact]
