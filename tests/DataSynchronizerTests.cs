@@ -40,7 +40,12 @@ namespace QUABEBEX.SyncSide.Tests
 		private static JObject Run(string data, string task)
 		{
 			Start(data).RunTask(task);
-			return JObject.Parse(File.ReadAllText("data.json"));
+			return ReadJson("data.json");
+		}
+
+		private static JObject ReadJson(string file)
+		{
+			return JObject.Parse(File.ReadAllText(file));
 		}
 
 		private static JObject Record(JObject data, string resourceName, string key)
@@ -103,7 +108,7 @@ namespace QUABEBEX.SyncSide.Tests
 			Assert.True((bool)order["NeedsReSynced"]);
 			Assert.Equal("Physician", (string)Record(data, "Contact", "D9")["ContactType"]);
 			Assert.Equal("M9", (string)Record(data, "Patient", "P9")["Mrn"]);
-			Assert.Equal("C1", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["C9"]);
+			Assert.Equal("C1", (string)ReadJson("QBX_KeySet.json")["C9"]);
 		}
 
 		[Fact]
@@ -113,11 +118,11 @@ namespace QUABEBEX.SyncSide.Tests
 			var synchronizer = Start("{TestOrder:[" + orders + "]}");
 			File.WriteAllText("QBX_KeySet.json", "{OLD:'NEW'}");
 			synchronizer.RunTask("FixTestOrderContacts");
-			var data = JObject.Parse(File.ReadAllText("data.json"));
+			var data = ReadJson("data.json");
 
 			Assert.All(data["TestOrder"], order => Assert.True((bool)order["NeedsReSynced"]));
 			// No order touched the key map, and it is saved as it was.
-			Assert.Equal("NEW", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["OLD"]);
+			Assert.Equal("NEW", (string)ReadJson("QBX_KeySet.json")["OLD"]);
 		}
 
 		[Fact]
@@ -134,7 +139,7 @@ namespace QUABEBEX.SyncSide.Tests
 			var synchronizer = Start("{TestOrder:[{Key:'O1', Status:2, PatientKey:'P1'}, {Key:'O2', Status:2, PatientKey:'P2'}]}");
 			File.WriteAllText("QBX_Repop.json", "['O2']");
 			synchronizer.RunTask("RePop");
-			var data = JObject.Parse(File.ReadAllText("data.json"));
+			var data = ReadJson("data.json");
 
 			Assert.Null(Record(data, "Patient", "P1"));
 			Assert.NotNull(Record(data, "Patient", "P2"));
@@ -156,7 +161,7 @@ namespace QUABEBEX.SyncSide.Tests
 			Assert.Null(Record(data, "Contact", "A1"));
 			Assert.True((bool)Record(data, "Contact", "A2")["NeedsReSynced"]);
 			Assert.Equal("A2", (string)Record(data, "TestOrder", "O1")[orderField]);
-			Assert.Equal("A2", (string)JObject.Parse(File.ReadAllText("QBX_KeySet.json"))["A1"]);
+			Assert.Equal("A2", (string)ReadJson("QBX_KeySet.json")["A1"]);
 			// A DRAFT contact that no order uses is skipped and set to Import.
 			Assert.Equal(2, (int)Record(data, "Contact", "DRAFT1")["InternalStatus"]);
 		}
@@ -171,7 +176,7 @@ namespace QUABEBEX.SyncSide.Tests
 				{Key:'FIDAR200001900', State:'TX', InternalStatus:0}]}");
 
 			Assert.True(System.Threading.Tasks.Task.Run(() => synchronizer.RunTask("Repair")).Wait(TimeSpan.FromSeconds(30)), "Repair did not end");
-			var keys = JObject.Parse(File.ReadAllText("data.json"))["Facility"].Select(facility => (string)facility["Key"]);
+			var keys = ReadJson("data.json")["Facility"].Select(facility => (string)facility["Key"]);
 			Assert.Equal(new[] { "FIDAR200001700", "FIDAR200001733", "FIDAR200001900" }, keys);
 			Assert.Contains("FIDAR200001800", File.ReadAllText("c:\\Temp\\Region.BadFaclity.Deleted.20200826.json"));
 		}
