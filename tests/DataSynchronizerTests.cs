@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using CORE.Logging;
 using CORE.Services;
 using Newtonsoft.Json.Linq;
@@ -167,7 +168,7 @@ namespace QUABEBEX.SyncSide.Tests
 		}
 
 		[Fact]
-		public void Repair_DeletesInactiveNonArFacilitiesFromTheKeyOnAndEnds()
+		public async Task Repair_DeletesInactiveNonArFacilitiesFromTheKeyOnAndEnds()
 		{
 			var synchronizer = Start(@"{Facility:[
 				{Key:'FIDAR200001700', State:'TX', InternalStatus:1},
@@ -175,7 +176,8 @@ namespace QUABEBEX.SyncSide.Tests
 				{Key:'FIDAR200001800', State:'TX', InternalStatus:1},
 				{Key:'FIDAR200001900', State:'TX', InternalStatus:0}]}");
 
-			Assert.True(System.Threading.Tasks.Task.Run(() => synchronizer.RunTask("Repair")).Wait(TimeSpan.FromSeconds(30)), "Repair did not end");
+			// A TimeoutException here means Repair did not end.
+			await Task.Run(() => synchronizer.RunTask("Repair")).WaitAsync(TimeSpan.FromSeconds(30));
 			var keys = ReadJson("data.json")["Facility"].Select(facility => (string)facility["Key"]);
 			Assert.Equal(new[] { "FIDAR200001700", "FIDAR200001733", "FIDAR200001900" }, keys);
 			Assert.Contains("FIDAR200001800", File.ReadAllText("c:\\Temp\\Region.BadFaclity.Deleted.20200826.json"));
