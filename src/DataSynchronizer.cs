@@ -589,6 +589,8 @@ namespace QUABEBEX.SyncSide
 		{
 			var file = Common.ClientId + "_Repop.json";
 			var set = FileStorage.LoadFromFile<List<string>>(file);
+			if (set == null)
+				return;
 
 			foreach (var key in set)
 			{
@@ -725,6 +727,8 @@ namespace QUABEBEX.SyncSide
 					{
 
 						ContactInfo good = ret; 
+						// What the first loop's draft replacements gave back, by draft key: the second loop uses it.
+						var replaced = new Dictionary<string, ContactInfo>();
 						// The survivor is the first active contact, in key order, whose draft
 						// replacement succeeded. A later one that has a LimsId takes precedence,
 						// and the search stops there.
@@ -738,7 +742,7 @@ namespace QUABEBEX.SyncSide
 
 							//fix lims thing
 							if (c2.Key.StartsWith("DRAFT"))
-								c3 = DraftContactReplace(c2);
+								replaced[c2.Key] = c3 = DraftContactReplace(c2);
 
 							if (c3 == null)
 								continue;
@@ -766,7 +770,7 @@ namespace QUABEBEX.SyncSide
 
 							//fix lims thing
 							if (c2.Key.StartsWith("DRAFT"))
-								c3 = DraftContactReplace(c2);
+								c3 = replaced.ContainsKey(c2.Key) ? replaced[c2.Key] : DraftContactReplace(c2);
 
 							if (c3 == null)
 								continue;
@@ -928,6 +932,8 @@ namespace QUABEBEX.SyncSide
 					else
 					{
 						ContactInfo good = ret; 
+						// What the first loop's draft replacements gave back, by draft key: the second loop uses it.
+						var replaced = new Dictionary<string, ContactInfo>();
 						foreach (ContactInfo c2 in orderedContacts)
 						{
 							if (c2.InternalStatus == PnP.PortalStatus.Inactive)
@@ -938,7 +944,7 @@ namespace QUABEBEX.SyncSide
 
 							//fix lims thing
 							if (c2.Key.StartsWith("DRAFT"))
-								c3 = DraftContactReplace(c2);
+								replaced[c2.Key] = c3 = DraftContactReplace(c2);
 
 							if (c3 == null)
 								continue;
@@ -964,7 +970,7 @@ namespace QUABEBEX.SyncSide
 
 							//fix lims thing
 							if (c2.Key.StartsWith("DRAFT"))
-								c3 = DraftContactReplace(c2);
+								c3 = replaced.ContainsKey(c2.Key) ? replaced[c2.Key] : DraftContactReplace(c2);
 
 							if (c3 == null)
 								continue;

@@ -150,14 +150,16 @@ namespace QUABEBEX.SyncSide.Tests
 		[Theory]
 		[InlineData("RemoveDuplicateContacts", "Reporting", "ContactKey")]
 		[InlineData("RemoveDuplicatePhysicians", "Physician", "PhysicianKey")]
-		public void RemoveDuplicates_KeepsTheOneWithLimsIdMovesTheOrdersAndSkipsAnUnusedDraft(string task, string contactType, string orderField)
+		public void RemoveDuplicates_KeepsTheOneWithLimsIdMovesTheOrdersSkipsAnUnusedDraftAndMergesAUsedOne(string task, string contactType, string orderField)
 		{
 			var data = Run(@"{
 				Contact:[
 					{Key:'A1', ContactType:'" + contactType + @"', FirstName:'Ann', LastName:'Lee', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false},
 					{Key:'A2', ContactType:'" + contactType + @"', FirstName:'ann', LastName:'Lee', FacilityKey:'F1', LimsId:'L2', InternalStatus:0, NeedsReSynced:false},
-				{Key:'DRAFT1', ContactType:'" + contactType + @"', FirstName:'Dee', LastName:'Raft', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false}],
-				TestOrder:[{Key:'O1', " + orderField + ":'A1'}]}", task);
+					{Key:'DRAFT1', ContactType:'" + contactType + @"', FirstName:'Dee', LastName:'Raft', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false},
+					{Key:'B1', ContactType:'" + contactType + @"', FirstName:'Bo', LastName:'Ng', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false},
+					{Key:'DRAFT2', ContactType:'" + contactType + @"', FirstName:'Bo', LastName:'Ng', FacilityKey:'F1', InternalStatus:0, NeedsReSynced:false}],
+				TestOrder:[{Key:'O1', " + orderField + ":'A1'}, {Key:'O2', " + orderField + ":'DRAFT2'}]}", task);
 
 			Assert.Null(Record(data, "Contact", "A1"));
 			Assert.True((bool)Record(data, "Contact", "A2")["NeedsReSynced"]);
@@ -165,6 +167,9 @@ namespace QUABEBEX.SyncSide.Tests
 			Assert.Equal("A2", (string)ReadJson("QBX_KeySet.json")["A1"]);
 			// A DRAFT contact that no order uses is skipped and set to Import.
 			Assert.Equal(2, (int)Record(data, "Contact", "DRAFT1")["InternalStatus"]);
+			// A used DRAFT contact is replaced once, and its copy is merged into the survivor.
+			Assert.Equal("B1", (string)Record(data, "TestOrder", "O2")[orderField]);
+			Assert.Equal(new[] { "A2", "B1", "DRAFT1" }, data["Contact"].Select(contact => (string)contact["Key"]).OrderBy(key => key));
 		}
 
 		[Fact]
