@@ -11,9 +11,7 @@ namespace QUABEBEX.SyncSide
 	{
 		public static string ClientId { get; set; }
 
-		public static SynchronizerSettings SyncSettings { get; set; }
-
-		public static SynchronizerSettings Settings => SyncSettings;
+		public static SynchronizerSettings Settings { get; set; }
 
 		public static CoreService Core { get; set; }
 

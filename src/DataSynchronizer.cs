@@ -23,7 +23,7 @@ namespace QUABEBEX.SyncSide
 		public override void Setup(ClientSynchronizerSetup setupInfo)
 		{
 			Common.ClientId = setupInfo.AppId;
-			Common.SyncSettings = setupInfo.Settings;
+			Common.Settings = setupInfo.Settings;
 			Common.Core = setupInfo.CoreConnection;
 			Common.Logger = setupInfo.Logger;
 
