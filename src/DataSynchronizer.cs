@@ -132,7 +132,6 @@ namespace QUABEBEX.SyncSide
 				{
 					ContactInfo c = jo.ToObject<ContactInfo>();
 
-					var con = c.GetClientKey(Common.ClientId);
 					if (!string.IsNullOrEmpty(c.LimsId)) 
 					{
 
@@ -685,7 +684,6 @@ namespace QUABEBEX.SyncSide
 					//update all orders to new contact key
 
 					List<QueryFieldFilterInfo> list = new List<QueryFieldFilterInfo>();
-					var ret = new ContactInfo();
 
 					list.Add(QueryFieldFilterInfo.EqualsValue("FirstName", c.FirstName));
 					list.Add(QueryFieldFilterInfo.EqualsValue("LastName", c.LastName));
@@ -726,7 +724,7 @@ namespace QUABEBEX.SyncSide
 					else
 					{
 
-						ContactInfo good = ret; 
+						ContactInfo good = new ContactInfo();
 						// What the first loop's draft replacements gave back, by draft key: the second loop uses it.
 						var replaced = new Dictionary<string, ContactInfo>();
 						// The survivor is the first active contact, in key order, whose draft
@@ -892,7 +890,6 @@ namespace QUABEBEX.SyncSide
 					//update all orders to new contact key
 
 					List<QueryFieldFilterInfo> list = new List<QueryFieldFilterInfo>();
-					var ret = new ContactInfo();
 
 					list.Add(QueryFieldFilterInfo.EqualsValue("FirstName", c.FirstName));
 					list.Add(QueryFieldFilterInfo.EqualsValue("LastName", c.LastName));
@@ -931,7 +928,7 @@ namespace QUABEBEX.SyncSide
 					}
 					else
 					{
-						ContactInfo good = ret; 
+						ContactInfo good = new ContactInfo();
 						// What the first loop's draft replacements gave back, by draft key: the second loop uses it.
 						var replaced = new Dictionary<string, ContactInfo>();
 						foreach (ContactInfo c2 in orderedContacts)
@@ -1277,7 +1274,6 @@ namespace QUABEBEX.SyncSide
 		private ContactInfo GetReplacmentContactFor(ContactInfo badContact)
 		{
 			List<QueryFieldFilterInfo> list = new List<QueryFieldFilterInfo>();
-			var ret = new ContactInfo();
 			list.Add(QueryFieldFilterInfo.EqualsValue("FirstName", badContact.FirstName));
 			list.Add(QueryFieldFilterInfo.EqualsValue("LastName", badContact.LastName));
 			list.Add(QueryFieldFilterInfo.EqualsValue("FacilityKey", badContact.FacilityKey));
