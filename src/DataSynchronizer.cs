@@ -1210,8 +1210,8 @@ namespace QUABEBEX.SyncSide
 		#endregion
 
 		/// <summary>
-		/// Deletes facilities from the key shown onward that are neither in AR nor Active. The
-		/// deleted records are dumped to a file first-class for reference after the loop.
+		/// Deletes facilities from key FIDAR200001733 onward that are neither in AR nor Active. The
+		/// deleted records are dumped to a file after the loop, for reference.
 		/// </summary>
 		private void Repair()
 		{
